@@ -72,6 +72,15 @@ namespace VelleVo.Tests
         public int Scorches => Object.FindObjectsOfType<Transform>().Count(t => t.name == "LaserGlasses_Scorch");
         public int SoundsNamed(string clip, int since = 0) => AudioSource.Started.Skip(since).Count(s => s.Clip.Contains(clip));
 
+        /// <summary>Glasses that player 1 (the raw client) holds, as the game's sync would have it.</summary>
+        public ulong HoldForPlayer1()
+        {
+            var p = Session.Players[1];
+            var g = Session.Glasses[1];
+            g.playerHeldBy = p; g.isHeld = true; p.ItemSlots[0] = g; p.currentlyHeldObjectServer = g;
+            return g.NetworkObjectId;
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start();

@@ -58,15 +58,6 @@ namespace VelleVo.Tests
             Assert.EndsWith("COOLING", round.HudLabel);
         }
 
-        /// <summary>Glasses that player 1 (the raw client) holds, as the game's sync would have it.</summary>
-        static ulong HoldForPlayer1(Round round)
-        {
-            var p = round.Session.Players[1];
-            var g = round.Session.Glasses[1];
-            g.playerHeldBy = p; g.isHeld = true; p.ItemSlots[0] = g; p.currentlyHeldObjectServer = g;
-            return g.NetworkObjectId;
-        }
-
         [Fact]
         public void AnAimThatIsNotAUnitVectorBecomesForward()
         {
@@ -74,7 +65,7 @@ namespace VelleVo.Tests
             using var round = new Round(port);
             var raw = new RawClient(port);
             round.Until(() => round.Session.Players[1].isPlayerControlled);
-            ulong id = HoldForPlayer1(round);
+            ulong id = round.HoldForPlayer1();
             foreach (Vector3 aim in new[] { new Vector3(float.NaN, 0, 1), new Vector3(3, 0, 0), new Vector3(.6f, 0, .8f) })
             {
                 int seen = raw.States.Count;
