@@ -20,8 +20,6 @@ namespace Unity.Netcode
         readonly Buffer _buffer;
 
         public FastBufferWriter(int size, Collections.Allocator allocator, int maxSize = -1) { _buffer = new Buffer { Bytes = new byte[Math.Max(size, maxSize)] }; }
-        public int Length => _buffer.Length;
-        public int Capacity => _buffer.Bytes.Length;
         public byte[] ToArray() { var copy = new byte[_buffer.Length]; Array.Copy(_buffer.Bytes, copy, copy.Length); return copy; }
         public void Dispose() { }
 
@@ -46,8 +44,6 @@ namespace Unity.Netcode
         readonly Cursor _cursor;
 
         public FastBufferReader(byte[] buffer, Collections.Allocator allocator) { _bytes = buffer; _cursor = new Cursor(); }
-        public int Length => _bytes.Length;
-        public int Position => _cursor.Position;
         public void Dispose() { }
 
         ReadOnlySpan<byte> Read(int count)

@@ -20,7 +20,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; private set; }
         readonly List<ulong> _connected = new List<ulong>();
         public IReadOnlyList<ulong> ConnectedClientsIds => _connected;
@@ -249,7 +248,6 @@ namespace Unity.Netcode
             net.SpawnManager.Spawn(this);
             OwnerClientId = clientId;
         }
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
         void OnDestroy() { if (IsSpawned && NetworkManager.Singleton != null) NetworkManager.Singleton.SpawnManager.Despawn(this); }
         internal override void OnCloned() { NetworkObjectId = 0; IsSpawned = false; }
     }

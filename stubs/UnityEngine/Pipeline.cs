@@ -38,10 +38,7 @@ namespace UnityEngine.Rendering
         public override void Override(float x) => base.Override(Mathf.Max(x, min));
     }
 
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active = true;
-    }
+    public class VolumeComponent : ScriptableObject { }
 
     public class VolumeProfile : ScriptableObject
     {

@@ -36,14 +36,10 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
         public void SetColor(string property, Color value) => _colors[property] = value;
-        public Color GetColor(string property) => _colors.TryGetValue(property, out Color c) ? c : default;
         public void SetTexture(string property, Texture value) => _textures[property] = value;
-        public Texture GetTexture(string property) => _textures.TryGetValue(property, out Texture t) ? t : null;
         public void SetFloat(string property, float value) => _floats[property] = value;
-        public float GetFloat(string property) => _floats.TryGetValue(property, out float f) ? f : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
@@ -81,7 +77,6 @@ namespace UnityEngine
             }
         }
         public void SetPixel(int x, int y, Color color) => Pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => Pixels[y * width + x];
         public void SetPixels(Color[] colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
         public void Apply() => Apply(true, false);
@@ -147,7 +142,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -156,7 +150,6 @@ namespace UnityEngine
         public Material sharedMaterial;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Transform[] bones = new Transform[0]; }
@@ -264,7 +257,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>The first enabled camera tagged MainCamera.</summary>
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.tag == "MainCamera");
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
     }
 
     public enum HumanBodyBones { Hips = 0, Spine = 7, Chest = 8, Neck = 9, Head = 10 }

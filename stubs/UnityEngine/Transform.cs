@@ -43,7 +43,6 @@ namespace UnityEngine
             Vector3 v = _parent == null ? point : _parent.InverseTransformPoint(point);
             return Divide(Quaternion.Inverse(localRotation) * (v - localPosition), localScale);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         /// <summary>A world direction into this transform's scaled local space.</summary>
         public Vector3 InverseTransformVector(Vector3 vector) => Divide(Quaternion.Inverse(rotation) * vector, lossyScale);
 
@@ -62,7 +61,6 @@ namespace UnityEngine
             localScale = p == null ? scale : Divide(scale, p.lossyScale);
         }
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
 
         /// <summary>Finds a descendant by a slash-separated path of child names.</summary>
         public Transform Find(string path)
