@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace VelleVo.Tests
 {
@@ -25,8 +26,14 @@ namespace VelleVo.Tests
         public void OverheatingBreaksTheGlassesAndLeavesTheWearerWoundedAndBlind()
         {
             using var round = new Round(config: ("Explosion", "DeathProbability", 0f));
+            int sounds = AudioSource.Started.Count;
             (int hp, int blind) = FireUntilExplosion(round);
             round.Frames(1);
+            Transform flash = Object.FindObjectsOfType<Transform>().Single(t => t.name == "LaserGlasses_RedFlash");
+            Assert.Equal(1.55f, flash.position.y, 3);
+            Assert.Equal(1, round.SoundsNamed("explode", sounds));
+            round.Frames(30);
+            Assert.True(flash == null);
             var me = round.Session.Local;
             Assert.False(me.isPlayerDead);
             Assert.InRange(hp, 1, 10);
