@@ -165,7 +165,10 @@ namespace VelleVo.Example
             switch (words[0])
             {
                 case "quit": return false;
-                case "wait": Wait(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 1f); return true;
+                case "wait":
+                    float seconds = 1f;
+                    if (words.Length > 1 && !float.TryParse(words[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out seconds)) { _out.WriteLine("usage: wait SECONDS"); return true; }
+                    Wait(seconds); return true;
                 case "status": Status(); return true;
                 case "grab":
                     if (glasses.isHeld) { _out.WriteLine("already held"); break; }
@@ -200,7 +203,8 @@ namespace VelleVo.Example
                     SyncItem(glasses);
                     break;
                 case "turn":
-                    _yaw += float.Parse(words[1], CultureInfo.InvariantCulture);
+                    if (words.Length < 2 || !float.TryParse(words[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float degrees)) { _out.WriteLine("usage: turn DEGREES"); return true; }
+                    _yaw += degrees;
                     Local.transform.rotation = Quaternion.Euler(0, _yaw, 0);
                     break;
                 case "scene":

@@ -47,7 +47,9 @@ namespace VelleVo.Tests
             Assert.True(round.HeatPercent > heat);
             Assert.EndsWith("FIRING", round.HudLabel);
 
-            round.Run("turn 10");
+            round.Run("turn", "turn ten", "wait x", "turn 10");
+            Assert.Contains("usage: turn DEGREES", round.Log);
+            Assert.Contains("usage: wait SECONDS", round.Log);
             Assert.All(round.Beams, b => Assert.Equal(15f, b.GetPosition(1).z, 3));
 
             round.Run("release");
