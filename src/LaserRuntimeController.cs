@@ -50,7 +50,7 @@ namespace VelleVo
 
         /// <summary>
         /// Byte-valued so a command or event fits in one byte on the wire. ReceivedCommand rejects
-        /// values outside Start..Unwear and ReceivedState rejects values outside 1..Explosion, so
+        /// values outside Start..Unwear and ReceivedState rejects values outside Wear..Explosion, so
         /// new members must stay contiguous and those checks must be updated with them.
         /// </summary>
         private enum Command : byte { Start = 1, Stop = 2, Aim = 3, Wear = 4, Unwear = 5 }
@@ -1314,7 +1314,7 @@ namespace VelleVo
             {
                 byte b = (byte)action; w.WriteValueSafe(b); w.WriteValueSafe(id);
                 w.WriteValueSafe(aim.x); w.WriteValueSafe(aim.y); w.WriteValueSafe(aim.z);
-                net.CustomMessagingManager.SendNamedMessage(CmdMessage, 0, w, NetworkDelivery.ReliableSequenced);
+                net.CustomMessagingManager.SendNamedMessage(CmdMessage, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
         }
 
@@ -1787,7 +1787,7 @@ namespace VelleVo
             if (net == null || sender != NetworkManager.ServerClientId || net.IsServer) return;
             try
             {
-                r.ReadValueSafe(out byte eventType); if (eventType < 1 || eventType > (byte)Event.Explosion) return;
+                r.ReadValueSafe(out byte eventType); if (eventType < (byte)Event.Wear || eventType > (byte)Event.Explosion) return;
                 r.ReadValueSafe(out ulong itemId); r.ReadValueSafe(out ulong owner);
                 r.ReadValueSafe(out bool worn); r.ReadValueSafe(out bool warming); r.ReadValueSafe(out bool firing); r.ReadValueSafe(out bool broken);
                 r.ReadValueSafe(out float heat); r.ReadValueSafe(out float cooldown);
@@ -1964,9 +1964,9 @@ namespace VelleVo
                 return cam.position + cam.right * (side * .04f) - cam.up * .012f;
             }
             if (visual.Frame != null)
-                return visual.Frame.transform.TransformPoint(new Vector3(side * .088f, .001f, .086f));
+                return visual.Frame.transform.TransformPoint(new Vector3(side * ProceduralModel.EyeHalfSpacing, .001f, ProceduralModel.EyeEmitterZ));
             Transform head = GetHead(wearer);
-            return head.position + head.right * (side * .088f) + head.forward * .27f - head.up * .084f;
+            return head.position + head.right * (side * ProceduralModel.EyeHalfSpacing) + head.forward * .27f - head.up * .084f;
         }
 
         /// <summary>

@@ -120,10 +120,10 @@ namespace VelleVo
             _spark=Surface("HotOrangeSpark",new Color(1f,.64f,.2f),null);
         }
 
-        static readonly GameObject[] Scorches=new GameObject[48];
-        static readonly float[] ScorchDeadlines=new float[48];
+        static readonly GameObject[] Scorches=new GameObject[ScorchLimit];
+        static readonly float[] ScorchDeadlines=new float[ScorchLimit];
         /// <summary>
-        /// ScorchLimit matches the array sizes of 48; once all slots are used, the 49th scorch
+        /// ScorchLimit (48) sizes both arrays; once all slots are used, the 49th scorch
         /// reuses slot 0 and moves the oldest mark.
         /// </summary>
         const int ScorchLimit=48;const float ScorchLifetime=25f;static int _nextScorch;
