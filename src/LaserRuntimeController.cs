@@ -1479,10 +1479,10 @@ namespace VelleVo
                 if (state.Firing && owner != null)
                 {
                     state.Heat += dt * Mathf.Clamp(_heatRate.Value, 1.0f, 3.0f);
-                    // m is at least SafeSeconds + 0.5, so a ForcedExplosionSeconds at or below
+                    // forcedHeat is at least SafeSeconds + 0.5, so a ForcedExplosionSeconds at or below
                     // SafeSeconds still leaves a risk band. Reaching m always explodes.
-                    float m = Mathf.Max(_safeTime.Value + .5f, _maxHeat.Value);
-                    if (state.Heat >= m) { Explode(id, state, owner); continue; }
+                    float forcedHeat = Mathf.Max(_safeTime.Value + .5f, _maxHeat.Value);
+                    if (state.Heat >= forcedHeat) { Explode(id, state, owner); continue; }
                     if (state.Heat > _safeTime.Value)
                     {
                         // The hazard rises with the square of how far heat is into the risk band.
@@ -1857,12 +1857,12 @@ namespace VelleVo
         /// the recorded state, when the player or animator is missing, or when the animator lacks
         /// that bool (warned once). _posedItems changes only when the bool was actually set.
         /// </summary>
-        private void ApplyRaisedPose(ulong itemId, ulong ownerId, bool firing)
+        private void ApplyRaisedPose(ulong itemId, ulong ownerId, bool raised)
         {
-            if (_raisePose == null || !_raisePose.Value) firing = false;
-            bool active = _posedItems.Contains(itemId); if (firing == active) return;
+            if (_raisePose == null || !_raisePose.Value) raised = false;
+            bool active = _posedItems.Contains(itemId); if (raised == active) return;
             // Clearing the pose also looks up dead players so their animator is reset.
-            PlayerControllerB p = firing ? PlayerFor(ownerId) : PlayerForAny(ownerId);
+            PlayerControllerB p = raised ? PlayerFor(ownerId) : PlayerForAny(ownerId);
             if (p == null || p.playerBodyAnimator == null) return;
             if (!p.playerBodyAnimator.parameters.Any(x => x.name == "reelingUp" && x.type == AnimatorControllerParameterType.Bool))
             {
@@ -1873,8 +1873,8 @@ namespace VelleVo
                 }
                 return;
             }
-            p.playerBodyAnimator.SetBool("reelingUp", firing);
-            if (firing) _posedItems.Add(itemId); else _posedItems.Remove(itemId);
+            p.playerBodyAnimator.SetBool("reelingUp", raised);
+            if (raised) _posedItems.Add(itemId); else _posedItems.Remove(itemId);
         }
         /// <summary>
         /// Clears a recorded pose using the owner stored in _clients, even for dead players. The id
@@ -2007,13 +2007,13 @@ namespace VelleVo
             if (visual == null || visual.Frame == null || wearer == null) return;
             // The worn frame is shown only when it is mounted on a head and is not
             // seen through the wearer's own first-person camera.
-            bool hidden = visual.HeadAnchor != null && _headMounts.TryGetValue(visual.HeadAnchor, out _) &&
+            bool shown = visual.HeadAnchor != null && _headMounts.TryGetValue(visual.HeadAnchor, out _) &&
                 !IsLocalFirstPersonView(wearer);
-            if (visual.FrameVisible == hidden) return;
+            if (visual.FrameVisible == shown) return;
             if (visual.WornRenderers != null)
                 foreach (Renderer renderer in visual.WornRenderers)
-                    if (renderer != null) renderer.enabled = hidden;
-            visual.FrameVisible = hidden;
+                    if (renderer != null) renderer.enabled = shown;
+            visual.FrameVisible = shown;
         }
 
         // Resolves the enemy that owns a collider, through its collision detector when present.
@@ -2120,12 +2120,12 @@ namespace VelleVo
             if (!active) { impact.NextBurst = 0f; impact.LastCollider = null; return; }
             Vector3 normal = hit.normal.sqrMagnitude > .01f ? hit.normal : -direction;
             Vector3 point = hit.point + normal * .012f;
-            Transform root = impact.Flash.transform;
-            root.position = point;
+            Transform flash = impact.Flash.transform;
+            flash.position = point;
             Camera camera = LocalPlayer != null ? LocalPlayer.gameplayCamera : Camera.main;
             float distance = camera != null ? Vector3.Distance(camera.transform.position, point) : 4f;
-            if (camera != null) root.rotation = camera.transform.rotation;
-            root.localScale = Vector3.one * Mathf.Clamp(distance * .012f, .045f, .16f) * pulse;
+            if (camera != null) flash.rotation = camera.transform.rotation;
+            flash.localScale = Vector3.one * Mathf.Clamp(distance * .012f, .045f, .16f) * pulse;
             if (impact.LastCollider == hit.collider && Time.time < impact.NextBurst) return;
             bool newImpact = impact.LastCollider != hit.collider;
             impact.LastCollider = hit.collider; impact.NextBurst = Time.time + .075f;
@@ -2314,15 +2314,15 @@ namespace VelleVo
             // Heat as a fraction of ForcedExplosionSeconds (at least 1). With defaults the bar
             // stays green until heat 3 (3/7 is about 0.43, the safe limit), turns yellow up to
             // 5.25 and red beyond.
-            float pct = has ? Mathf.Clamp01(st.Heat / Mathf.Max(1f, _maxHeat.Value)) : 0f;
+            float heatFraction = has ? Mathf.Clamp01(st.Heat / Mathf.Max(1f, _maxHeat.Value)) : 0f;
             string status = has && st.Warming ? "LASER GLASSES | ARM TO TEMPLE / CHARGING" : "LASER GLASSES | HOLD LMB | RMB SCAN | NO BATTERY";
             // Compact HUD: text line, coloured fill bar, then percentage/state.
             GUI.Box(new Rect(18, Screen.height - 108, 370, 73), status);
-            GUI.color = pct < .43f ? Color.green : pct < .75f ? Color.yellow : Color.red;
-            GUI.DrawTexture(new Rect(32, Screen.height - 69, 335f * pct, 12), _hudPixel);
+            GUI.color = heatFraction < .43f ? Color.green : heatFraction < .75f ? Color.yellow : Color.red;
+            GUI.DrawTexture(new Rect(32, Screen.height - 69, 335f * heatFraction, 12), _hudPixel);
             GUI.color = Color.white;
             GUI.Label(new Rect(32, Screen.height - 51, 342, 20),
-                "HEAT " + Mathf.RoundToInt(pct * 100f) + "% | " + (has && st.Firing ? "FIRING" : "COOLING"));
+                "HEAT " + Mathf.RoundToInt(heatFraction * 100f) + "% | " + (has && st.Firing ? "FIRING" : "COOLING"));
         }
         /// <summary>
         /// Tint strength read from outside: 0.07 before the service exists, otherwise the setting

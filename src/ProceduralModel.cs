@@ -304,24 +304,24 @@ namespace VelleVo
             var root=new GameObject("VX8_VANTA_RubyOptics");root.transform.SetParent(parent,false);root.transform.localScale=Vector3.one*size;
             // The ground version lies flat: rotated -90° about X and raised 1.5 cm.
             if(foldedForGround){root.transform.localRotation=Quaternion.Euler(-90,0,0);root.transform.localPosition=new Vector3(0,.015f,0);}
-            Transform rr=root.transform;MeshRenderer optic=null;
+            Transform frame=root.transform;MeshRenderer optic=null;
             for(int s=-1;s<=1;s+=2)
             {
                 float x=s*EyeHalfSpacing;
                 // The rim spans z 0.074–0.082 and the lens 0.080–0.084, so the ruby face sits just
                 // in front of its frame.
-                SculptedLens(rr,s<0?"LeftRim":"RightRim",new Vector3(x,0f,.078f),new Vector3(.150f,.084f,.008f),_carbon);
-                var lens=SculptedLens(rr,s<0?"LeftRubyTexturedLens":"RightRubyTexturedLens",new Vector3(x,0f,.082f),new Vector3(.136f,.07f,.004f),_lens);
+                SculptedLens(frame,s<0?"LeftRim":"RightRim",new Vector3(x,0f,.078f),new Vector3(.150f,.084f,.008f),_carbon);
+                var lens=SculptedLens(frame,s<0?"LeftRubyTexturedLens":"RightRubyTexturedLens",new Vector3(x,0f,.082f),new Vector3(.136f,.07f,.004f),_lens);
                 // The left lens (s = -1) is built first, so it is the renderer returned to the
                 // caller.
                 if(optic==null)optic=lens;
-                Part(rr,"Hinge",new Vector3(s*.163f,.018f,.074f),new Vector3(.010f,.012f,.012f),_carbon);
+                Part(frame,"Hinge",new Vector3(s*.163f,.018f,.074f),new Vector3(.010f,.012f,.012f),_carbon);
                 if(foldedForGround)
-                    Part(rr,"FoldedTemple",new Vector3(s*.085f,.012f,.064f),new Vector3(.160f,.008f,.006f),_carbon);
+                    Part(frame,"FoldedTemple",new Vector3(s*.085f,.012f,.064f),new Vector3(.160f,.008f,.006f),_carbon);
                 else
-                    Part(rr,"TempleArm",new Vector3(s*.166f,.018f,-.045f),new Vector3(.006f,.008f,.240f),_carbon);
+                    Part(frame,"TempleArm",new Vector3(s*.166f,.018f,-.045f),new Vector3(.006f,.008f,.240f),_carbon);
             }
-            Part(rr,"Bridge",new Vector3(0,.014f,.078f),new Vector3(.030f,.007f,.007f),_carbon);
+            Part(frame,"Bridge",new Vector3(0,.014f,.078f),new Vector3(.030f,.007f,.007f),_carbon);
             return optic;
         }
 
@@ -345,11 +345,10 @@ namespace VelleVo
         {
             EnsureMaterials();
             var root=new GameObject(name);
-            // Despite the variable name, this quad carries the impact flash material, not the wall
-            // scorch; it starts hidden.
-            var scorch=GameObject.CreatePrimitive(PrimitiveType.Quad);scorch.transform.SetParent(root.transform,false);
-            UnityEngine.Object.DestroyImmediate(scorch.GetComponent<Collider>());
-            var scorchRenderer=scorch.GetComponent<Renderer>();scorchRenderer.sharedMaterial=_impact;scorchRenderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;scorchRenderer.receiveShadows=false;scorch.SetActive(false);
+            // This quad carries the impact flash material, not the wall scorch; it starts hidden.
+            var flash=GameObject.CreatePrimitive(PrimitiveType.Quad);flash.transform.SetParent(root.transform,false);
+            UnityEngine.Object.DestroyImmediate(flash.GetComponent<Collider>());
+            var flashRenderer=flash.GetComponent<Renderer>();flashRenderer.sharedMaterial=_impact;flashRenderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;flashRenderer.receiveShadows=false;flash.SetActive(false);
             // Stopped and cleared straight away so that no particle appears before the settings
             // below are applied.
             var spark=root.AddComponent<ParticleSystem>();spark.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -366,7 +365,7 @@ namespace VelleVo
             // Teardrop sparks stretched along their (downward) velocity
             sparkRenderer.sharedMaterial=_spark;sparkRenderer.renderMode=ParticleSystemRenderMode.Stretch;sparkRenderer.lengthScale=.75f;sparkRenderer.velocityScale=.022f;sparkRenderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;sparkRenderer.receiveShadows=false;
             spark.Play();
-            return new LaserContact(root,scorch,spark);
+            return new LaserContact(root,flash,spark);
         }
 
         internal static LineRenderer MakeBeam(string name,bool aura=false,bool firstPerson=false)
@@ -440,8 +439,8 @@ namespace VelleVo
             // Three thin bars per lens, at -35°, 13° and 61°, sit at z 0.085, just in front of the
             // lens face; each call adds six more.
             for(int s=-1;s<=1;s+=2)for(int i=0;i<3;i++)
-            {Transform sh=Part(root,"LensFracture",new Vector3(s*EyeHalfSpacing,.002f,.085f),new Vector3(.003f,.06f,.002f),_fracture).transform;
-                sh.localRotation=Quaternion.Euler(0,0,-35+i*48);}
+            {Transform fracture=Part(root,"LensFracture",new Vector3(s*EyeHalfSpacing,.002f,.085f),new Vector3(.003f,.06f,.002f),_fracture).transform;
+                fracture.localRotation=Quaternion.Euler(0,0,-35+i*48);}
         }
 
         static Sprite _brokenIcon;
@@ -456,18 +455,18 @@ namespace VelleVo
                 var px=new Color32[64*32];
                 for(int y=5;y<27;y++)for(int x=3;x<61;x++)
                 {
-                    // cy is the column inside a lens: x 4–29 for the left lens and 34–59 for the
+                    // column is the pixel's column inside its lens: x 4–29 for the left lens and 34–59 for the
                     // right; columns outside those ranges are drawn only in rows 14–17, which
                     // forms the bridge.
-                    int cy=x<32?x-4:x-34; // two lens rims either side of the pixelated bridge
-                    bool rim=cy>=0&&cy<26;
+                    int column=x<32?x-4:x-34; // two lens rims either side of the pixelated bridge
+                    bool rim=column>=0&&column<26;
                     // Bevel is a border of three rows top and bottom and two columns at each lens
                     // side; bridge pixels always fall in it, so they are grey.
-                    bool bevel=y<8||y>=24||cy<2||cy>=24;
+                    bool bevel=y<8||y>=24||column<2||column>=24;
                     if(!rim&&(y<14||y>17))continue;
                     // Two slanted cracks inside each lens; at y = 20, for example, the first
-                    // covers cy 13–15 and the second cy = 13.
-                    bool cut=!bevel&&(Math.Abs(cy-8-(y-8)/2)<2||Math.Abs(cy-17+(y-8)/3)<1);
+                    // covers column 13–15 and the second column 13.
+                    bool cut=!bevel&&(Math.Abs(column-8-(y-8)/2)<2||Math.Abs(column-17+(y-8)/3)<1);
                     px[y*64+x]=cut?new Color32(218,161,143,255):bevel?new Color32(94,86,84,255):new Color32(66,30,29,255);
                 }
                 // Pixels never written stay at Color32 zero, so they are transparent; Apply(false,
