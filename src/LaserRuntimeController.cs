@@ -864,9 +864,9 @@ namespace VelleVo
                 // The field may hold a Transform or a GameObject; skip destroyed objects.
                 object value = field.GetValue(p);
                 Transform stockTransform = value as Transform;
-                if (stockTransform != null && stockTransform != null) return stockTransform;
+                if (stockTransform != null) return stockTransform;
                 GameObject stockObject = value as GameObject;
-                if (stockObject != null && stockObject != null) return stockObject.transform;
+                if (stockObject != null) return stockObject.transform;
             }
             // Last-resort search only; never fall back to the root player transform.
             foreach (Transform candidate in p.GetComponentsInChildren<Transform>(true))
@@ -1312,7 +1312,7 @@ namespace VelleVo
             if (net.IsServer) { ProcessCommand(net.LocalClientId, action, id, aim); return; }
             using (FastBufferWriter w = new FastBufferWriter(48, Allocator.Temp))
             {
-                byte b = (byte)action; w.WriteValueSafe(b); w.WriteValueSafe(id);
+                w.WriteValueSafe((byte)action); w.WriteValueSafe(id);
                 w.WriteValueSafe(aim.x); w.WriteValueSafe(aim.y); w.WriteValueSafe(aim.z);
                 net.CustomMessagingManager.SendNamedMessage(CmdMessage, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
@@ -1591,8 +1591,7 @@ namespace VelleVo
                 writer.WriteValueSafe(dir.x);
                 writer.WriteValueSafe(dir.y);
                 writer.WriteValueSafe(dir.z);
-                int force = EnemyDamage;
-                writer.WriteValueSafe(force);
+                writer.WriteValueSafe(EnemyDamage);
                 net.CustomMessagingManager.SendNamedMessage(EnemyMessage, targetClient, writer, NetworkDelivery.ReliableSequenced);
             }
         }
@@ -1768,9 +1767,9 @@ namespace VelleVo
         /// </summary>
         private static void WriteState(ref FastBufferWriter w, Event eventType, ulong itemId, GlassState s, Vector3 boom, bool dead, int hp, int blindness)
         {
-            byte b = (byte)eventType; w.WriteValueSafe(b); w.WriteValueSafe(itemId); w.WriteValueSafe(s.Owner);
+            w.WriteValueSafe((byte)eventType); w.WriteValueSafe(itemId); w.WriteValueSafe(s.Owner);
             w.WriteValueSafe(s.Worn); w.WriteValueSafe(s.Warming); w.WriteValueSafe(s.Firing); w.WriteValueSafe(s.Broken);
-            w.WriteValueSafe(s.Heat); float cd = Mathf.Max(0f, s.CooldownUntil - Time.time); w.WriteValueSafe(cd);
+            w.WriteValueSafe(s.Heat); w.WriteValueSafe(Mathf.Max(0f, s.CooldownUntil - Time.time));
             w.WriteValueSafe(s.Direction.x); w.WriteValueSafe(s.Direction.y); w.WriteValueSafe(s.Direction.z);
             w.WriteValueSafe(boom.x); w.WriteValueSafe(boom.y); w.WriteValueSafe(boom.z);
             w.WriteValueSafe(dead); w.WriteValueSafe(hp); w.WriteValueSafe(blindness);
