@@ -464,7 +464,7 @@ namespace VelleVo
             }
             scan.layer = scanLayer;
             var sc = scan.AddComponent<BoxCollider>(); sc.size = new Vector3(.72f,.5f,.6f); sc.isTrigger = true;
-            var n = scan.AddComponent<ScanNodeProperties>(); n.nodeType = 2; n.headerText = "Laser Glasses"; n.subText = "Value: "; n.minRange = 0; n.maxRange = 13; n.requiresLineOfSight = true; n.creatureScanID = -1;
+            var node = scan.AddComponent<ScanNodeProperties>(); node.nodeType = 2; node.headerText = "Laser Glasses"; node.subText = "Value: "; node.minRange = 0; node.maxRange = 13; node.requiresLineOfSight = true; node.creatureScanID = -1;
             TerminalNode info = ScriptableObject.CreateInstance<TerminalNode>();
             info.name = "VelneToLaserGlassesInfo";
             info.displayText = "LASER GLASSES - VX7 VANTA\n\nTwin beams from the optical emitters. Hold LMB to fire.\nRelease to cool, then fire again immediately (no fixed cooldown).\nLong bursts cause dangerous overheat and possible explosion.\n\n";
@@ -1498,7 +1498,7 @@ namespace VelleVo
                     {
                         // Server is authoritative; hits are resolved every 0.25 seconds.
                         state.NextDamage = Time.time + .25f;
-                        DamageEnemy(owner, state.Direction);
+                        DamageBeamTarget(owner, state.Direction);
                     }
                     // While firing, state is rebroadcast every 0.12 s, so clients see heat rise
                     // about eight times a second.
@@ -1524,7 +1524,7 @@ namespace VelleVo
         /// Server hit resolution traces from the shooter's camera, not from the drawn eye points,
         /// so the hit matches the point the shooter aims at.
         /// </summary>
-        private void DamageEnemy(PlayerControllerB shooter, Vector3 direction)
+        private void DamageBeamTarget(PlayerControllerB shooter, Vector3 direction)
         {
             if (shooter.gameplayCamera == null) return;
             Vector3 origin = shooter.gameplayCamera.transform.position;
